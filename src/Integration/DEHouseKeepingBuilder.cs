@@ -9,8 +9,6 @@ using Torretra.Core.Services;
 using Torretra.Core.Xml;
 
 using Torretra.MWS.Common.Interfaces;
-using Torretra.MWS.Common.Interfaces.Scheduler;
-using Torretra.MWS.Common.Interfaces.Service;
 using Torretra.MWS.Common.Services.Interfaces;
 using Torretra.MWS.Server.Core;
 

@@ -8,8 +8,6 @@ using Torretra.Core.Configuration;
 using Torretra.Core.Information;
 using Torretra.Core.Logger;
 using Torretra.Core.Services;
-using Torretra.Helpers.Data;
-using Torretra.Helpers.Data.Interfaces;
 using Torretra.Helpers.Remoting;
 using Torretra.MWS.Common.Interfaces;
 using Torretra.MWS.Common.Services.Interfaces;
@@ -533,7 +531,7 @@ namespace DataExchange.Integration
 
         #endregion
 
-        public virtual object GetService(string name, string type, params object[] arguments)
+        public virtual object GetService(string name, string serviceType, params object[] arguments)
         {
             object result = null;
 

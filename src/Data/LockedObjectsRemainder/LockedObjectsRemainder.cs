@@ -7,11 +7,8 @@ using Torretra.MWS.Common.Interfaces;
 using Torretra.MWS.Server.Core;
 using Torretra.MWS.Server.Data;
 using System.Data;
-using Torretra.MWS.Server.Data.Data;
-using Torretra.Core.Log;
 using System.Threading;
 using DataExchange.Types;
-using Torretra.Helpers.Data.SqlDataRepository;
 
 namespace DataExchange.Data.LockedObjectsRemainder
 {
