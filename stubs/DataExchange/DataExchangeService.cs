@@ -85,14 +85,21 @@ namespace DataExchange.Services
 
         #region Internal Properties
 
-        internal bool Suspended
-        {
-            get { return this.suspended; }
-        }
-
         internal DataExchangeLogger Logger
         {
             get { return this.logger; }
+        }
+
+        #endregion
+
+        #region Public Properties
+
+        /// <summary>
+        /// Host part: true until ResumeDataExchange, and again after SuspendDataExchange.
+        /// </summary>
+        public bool Suspended
+        {
+            get { return this.suspended; }
         }
 
         #endregion

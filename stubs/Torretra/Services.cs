@@ -60,7 +60,7 @@ namespace Torretra.Core.Services
         }
 
         /// <summary>
-        /// Host part: unloads every remote service and empties the registry.
+        /// Host part: unloads every remote service.
         /// </summary>
         public void UnloadServices()
         {
@@ -71,11 +71,6 @@ namespace Torretra.Core.Services
                 {
                     remoteService.UnloadService();
                 }
-            }
-
-            lock (this.registered)
-            {
-                this.registered.Clear();
             }
         }
 
