@@ -34,13 +34,16 @@ namespace DataExchange.Tests
                 new object[] { 101, 5101, "Tea", 1.00m }, new object[] { 102, 5102, "Soap", 2.00m }, new object[] { 104, 5104, "Rice", 3.00m });
             items.Rows[0]["price"] = 1.50m;
             items.Rows[1].Delete();
-            items.Rows.Add(103, 5103, "Salt", 0.50m);
             items.Rows.Add(104, 5104, "Rice", 3.25m);
+            items.Rows.Add(104, 5104, "Rice", 3.40m);
+            items.Rows.Add(103, 5103, "Salt", 0.50m);
 
             Assert.Equal(TaskStatus.Finished, this.host.Run(1, packet));
 
-            Assert.True(HostFixture.WaitFor(10, () => this.ItemsFor(101, 104).Count == 4));
+            // Rows are parsed in order, so once the last row's change is saved the others are done.
+            Assert.True(HostFixture.WaitFor(10, () => this.ItemsFor(103, 103).Count == 1));
             List<ChildHistoryItem> saved = this.ItemsFor(101, 104);
+            Assert.Equal(4, saved.Count);
             ChildHistoryItem modified = saved.Find(item => item.ObjectID == 101);
             Assert.Equal(ChangeTypes.MODIFIED, modified.ChangeType);
             Assert.Equal("Item", modified.ClassName);
@@ -50,10 +53,10 @@ namespace DataExchange.Tests
             Assert.Equal(ChangeTypes.DELETED, saved.Find(item => item.ObjectID == 102).ChangeType);
             Assert.Equal(ChangeTypes.INSERTED, saved.Find(item => item.ObjectID == 103).ChangeType);
 
-            // The two rows of id 104 are merged into one change, not an insert.
+            // The three rows of id 104 are merged into one change, not inserts.
             ChildHistoryItem merged = saved.Find(item => item.ObjectID == 104);
             Assert.Equal(ChangeTypes.MODIFIED, merged.ChangeType);
-            Assert.Equal(3.25m, merged.NewValue);
+            Assert.Equal(3.40m, merged.NewValue);
         }
 
         [Fact]

@@ -84,9 +84,9 @@ namespace DataExchange.Data.History
                                     dataTable.Rows[j][col] = row[col];
                                 }
                                 dataTable.Rows.RemoveAt(i);
-                                // Only the first duplicate is merged per pass; the next duplicate
-                                // is met when the loop reaches it again.
-                                break;
+                                // The next row now stands at i, so every later duplicate is
+                                // merged into this row too.
+                                i--;
                             }
                         }
                     }
