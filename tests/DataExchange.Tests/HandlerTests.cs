@@ -60,7 +60,7 @@ namespace DataExchange.Tests
         }
 
         [Fact]
-        public void SameValuesAndOtherConnectionsGiveNoHistory()
+        public void OnlyChangedValuesOnTheStoreConnectionGiveHistory()
         {
             DataSet outgoing = new DataSet();
             HostFixture.AddTable(outgoing, "plu00", ItemColumns, new object[] { 111, 5111, "Oil", 4.00m }).Rows[0]["price"] = 4.50m;
@@ -77,7 +77,11 @@ namespace DataExchange.Tests
 
             // Rows are parsed in order, so once the last row's change is saved the others are done.
             Assert.True(HostFixture.WaitFor(10, () => this.ItemsFor(115, 115).Count == 1));
-            Assert.Empty(this.ItemsFor(111, 114));
+            Assert.Empty(this.ItemsFor(111, 112));
+
+            // A change from or to null is a change.
+            Assert.Equal(DBNull.Value, Assert.Single(this.ItemsFor(113, 113)).OldValue);
+            Assert.Equal(DBNull.Value, Assert.Single(this.ItemsFor(114, 114)).NewValue);
         }
 
         [Fact]

@@ -371,8 +371,8 @@ namespace DataExchange.Data.History
         }
 
         /// <summary>
-        /// Despite its name, this returns true when the values differ. If either side is null or
-        /// DBNull it returns false, so changes to or from null are never recorded.
+        /// Despite its name, this returns true when the values differ. A change to or from null or
+        /// DBNull counts; null against DBNull does not.
         /// </summary>
         private static bool CheckEquals(object original, object current)
         {
@@ -391,6 +391,10 @@ namespace DataExchange.Data.History
                         // padding such as "AB  " against "AB" is not treated as a change.
                         notEqual = original.ToString().TrimEnd() != current.ToString().TrimEnd();
                     }
+                }
+                else
+                {
+                    notEqual = (original == null || original == DBNull.Value) != (current == null || current == DBNull.Value);
                 }
             
 
