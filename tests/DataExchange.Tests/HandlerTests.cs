@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using DataExchange.Types;
 using Torretra.Core.Information;
+using Torretra.Core.Logger;
 using Torretra.MWS.Common.Interfaces;
 using Torretra.MWS.Server.Data;
 using Xunit;
@@ -97,6 +98,18 @@ namespace DataExchange.Tests
             List<ChildHistoryItem> saved = this.ItemsFor(121, 122);
             Assert.Equal(2, saved.Count);
             Assert.All(saved, item => Assert.Equal("ArticlePrice", item.ClassName));
+        }
+
+        [Fact]
+        public void FailureWhileParsingIsLogged()
+        {
+            // Two relations of stk00 to dep00 make the parent lookup throw.
+            DataSet packet = new DataSet();
+            HostFixture.AddTable(packet, "stk00", "id:Int32,quantity:Int32", new object[] { 131, 1 }).Rows[0]["quantity"] = 2;
+            this.host.Run(1, packet);
+
+            ConsoleLogger logger = (ConsoleLogger)CLoggerManager.GetLogger();
+            Assert.True(HostFixture.WaitFor(10, () => Array.Exists(logger.Entries, entry => entry.StartsWith("EXCEPTION [Default] ChangesParser: ") && entry.EndsWith("dep00"))));
         }
 
         private List<ChildHistoryItem> ItemsFor(int firstID, int lastID)

@@ -125,8 +125,8 @@ namespace DataExchange.Data.History
         }
 
         /// <summary>
-        /// Any failure abandons the rest of this table silently, so one bad row stops history for
-        /// all later rows of the table.
+        /// A failure on one row is logged and the next row is parsed; a failure before the rows is
+        /// logged and ends this table.
         /// </summary>
         private void ParseTable(DataTable table, string tableName, IDataDescription dataDescription)
         {
@@ -139,44 +139,52 @@ namespace DataExchange.Data.History
                     Dictionary<string,List<RelationAttribute>> parentsNames;
                     foreach (DataRow row in table.Rows)
                     {
-                        // Deleted rows cannot be read in their current version, so a restored copy
-                        // is used for class lookup and parent lookup.
-                        objectClassViews = GetObjectClassViews(tableName,  dataDescription, namesForTable, GetCorrectRow(row));
-                        // Depends only on the table name, so the result is the same for every row
-                        // of the table.
-                        parentsNames = GetParentsNames(tableName, dataDescription);
-                        foreach (IClassView classView in objectClassViews)
+                        try
                         {
-                            DataRow parentRow = null;
-                            IClassView parentClassView = null;
-                            if (parentsNames.Count > 0)
+                            // Deleted rows cannot be read in their current version, so a restored copy
+                            // is used for class lookup and parent lookup.
+                            objectClassViews = GetObjectClassViews(tableName,  dataDescription, namesForTable, GetCorrectRow(row));
+                            // Depends only on the table name, so the result is the same for every row
+                            // of the table.
+                            parentsNames = GetParentsNames(tableName, dataDescription);
+                            foreach (IClassView classView in objectClassViews)
                             {
-                                // With several parent relations the same insert, delete or update
-                                // entries are written once per parent, each time with a different
-                                // parent.
-                                foreach (KeyValuePair<string, List<RelationAttribute>> item in parentsNames)
+                                DataRow parentRow = null;
+                                IClassView parentClassView = null;
+                                if (parentsNames.Count > 0)
                                 {
-                                    parentClassView = GetParentClassView(item.Key);
-                                    parentRow = GetParentObjectRow(parentClassView, item.Value, GetCorrectRow(row), classView);
+                                    // With several parent relations the same insert, delete or update
+                                    // entries are written once per parent, each time with a different
+                                    // parent.
+                                    foreach (KeyValuePair<string, List<RelationAttribute>> item in parentsNames)
+                                    {
+                                        parentClassView = GetParentClassView(item.Key);
+                                        parentRow = GetParentObjectRow(parentClassView, item.Value, GetCorrectRow(row), classView);
 
-                                    CheckInsertedItems(row, classView, parentRow, parentClassView);
-                                    CheckDeletedItems(row, classView, parentRow, parentClassView);
-                                    CheckUpdatedItems(table, row, classView, parentRow, parentClassView);
+                                        CheckInsertedItems(row, classView, parentRow, parentClassView);
+                                        CheckDeletedItems(row, classView, parentRow, parentClassView);
+                                        CheckUpdatedItems(table, row, classView, parentRow, parentClassView);
+                                    }
                                 }
-                            }
-                            else
-                            {
-                                CheckInsertedItems(row, classView, null, null);
-                                CheckDeletedItems(row, classView, null, null);
-                                CheckUpdatedItems(table, row, classView, null, null);
-                            }
+                                else
+                                {
+                                    CheckInsertedItems(row, classView, null, null);
+                                    CheckDeletedItems(row, classView, null, null);
+                                    CheckUpdatedItems(table, row, classView, null, null);
+                                }
 
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Global.Log.LogException(this, ex, true);
                         }
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Global.Log.LogException(this, ex, true);
             }
             
             
