@@ -171,20 +171,31 @@ namespace DataExchange.Tests
         public void ChangedLockFlagsGiveTaskScripts()
         {
             DataSet packet = new DataSet();
-            DataTable departments = HostFixture.AddTable(packet, "dep00", "pgrpno:Int32,deptext,LockForLocalItem:Int32",
-                new object[] { 212, "Dairy", 0 }, new object[] { 214, "Baker's", 1 }, new object[] { 216, "Fish", 0 });
+            DataTable departments = HostFixture.AddTable(packet, "dep00", "pgrpno:Int32,deptext,LockForLocalItem:Int32", new object[] { 210, "Old", 1 },
+                new object[] { DBNull.Value, "Unknown", 0 }, new object[] { 212, "Dairy", 0 }, new object[] { 214, "Baker's", 1 }, new object[] { 216, "Fish", 0 });
             DataTable itemGroups = HostFixture.AddTable(packet, "grp00", "itemgrp:Int32,igrptext,LockForLocalItem:Int32", new object[] { 218, "Tools", 0 });
             DataTable financialGroups = HostFixture.AddTable(packet, "ekw00", "ekwgrp:Int32,ekwtext,LockForLocalItem:Int32", new object[] { 219, "Food", 1 });
-            departments.Rows[0]["LockForLocalItem"] = 1;
-            departments.Rows[1]["LockForLocalItem"] = 0;
-            departments.Rows[2]["deptext"] = "Fresh fish";
+            departments.Rows[0].Delete();
+            departments.Rows[1]["LockForLocalItem"] = 1;
+            departments.Rows[2]["LockForLocalItem"] = 1;
+            departments.Rows[3]["LockForLocalItem"] = 0;
+            departments.Rows[4]["deptext"] = "Fresh fish";
+            departments.Rows.Add(220, "New", 1);
             itemGroups.Rows[0]["LockForLocalItem"] = 1;
             financialGroups.Rows[0]["LockForLocalItem"] = 0;
+            ConsoleLogger logger = (ConsoleLogger)CLoggerManager.GetLogger("DELogger");
+            int failures = Array.FindAll(logger.Entries, entry => entry.StartsWith("EXCEPTION [DELogger] LockedObjectsRemainder: ")).Length;
 
             Assert.Equal(TaskStatus.Finished, this.host.Run(2, packet));
 
             // The tables are handled in order, so once the last script is kept the others are.
             Assert.True(HostFixture.WaitFor(10, () => FindScript("Financial group 219") != null));
+
+            // The row without a number is logged and the next rows go on; the deleted and the
+            // added rows give no task and no failure.
+            Assert.Equal(failures + 1, Array.FindAll(logger.Entries, entry => entry.StartsWith("EXCEPTION [DELogger] LockedObjectsRemainder: ")).Length);
+            Assert.Null(FindScript("Department 210"));
+            Assert.Null(FindScript("Department 220"));
             string locked = FindScript("Department 212 - Dairy locked. Reassign.");
             Assert.Contains("WHERE pgrpno = 212", locked);
             Assert.Contains("INSERT INTO Tasks01", locked);

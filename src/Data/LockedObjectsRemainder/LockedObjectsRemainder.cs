@@ -26,6 +26,12 @@ namespace DataExchange.Data.LockedObjectsRemainder
         private const string ColumnNameID = "ID";
 
         private SqlDataService _sqlDataservice = null;
+
+        /// <summary>
+        /// Each commit is processed on its own thread; this keeps one script at a time on the shared
+        /// data service.
+        /// </summary>
+        private readonly object _sqlDataserviceLock = new object();
         #endregion
 
         #region Public methods
@@ -89,40 +95,47 @@ namespace DataExchange.Data.LockedObjectsRemainder
 
         private void ProccessLockObject(DataSet commitedData, string tableName, string plu00RefColumn, string objectDescriptionColumnName, string objectName)
         {
-            try
+            if (commitedData.Tables.Contains(tableName))
             {
-                if (commitedData.Tables.Contains(tableName))
+                DataTable table = commitedData.Tables[tableName];
+                string checkColumnName = ColumnNameLockForLocalItem;
+                if (table.Columns.Contains(checkColumnName))
                 {
-                    DataTable table = commitedData.Tables[tableName];
-                    string checkColumnName = ColumnNameLockForLocalItem;
-                    if (table.Columns.Contains(checkColumnName))
+                    foreach (DataRow row in table.Rows)
                     {
-                        foreach (DataRow row in table.Rows)
+                        try
                         {
-                            // Only rows whose lock flag differs between the original and current
-                            // versions produce a task. This needs the rows to still hold their
-                            // original values, i.e. AcceptChanges not yet called on the committed
-                            // data.
-                            if (!Object.Equals(row[checkColumnName, DataRowVersion.Original], row[checkColumnName, DataRowVersion.Current]))
+                            // Only modified rows whose lock flag differs between the original and
+                            // current versions produce a task; added and deleted rows lack one of
+                            // them. This needs the rows to still hold their original values, i.e.
+                            // AcceptChanges not yet called on the committed data.
+                            if (row.RowState == DataRowState.Modified && !Object.Equals(row[checkColumnName, DataRowVersion.Original], row[checkColumnName, DataRowVersion.Current]))
                             {
                                 // Numeric conversion means the reference column must hold an
-                                // integer; a failure here ends processing of the rest of the
-                                // table.
+                                // integer; a failure here is logged and the next row is processed.
                                 int objectNumber = Convert.ToInt32(row[plu00RefColumn]);
                                 string objectDescription = Convert.ToString(row[objectDescriptionColumnName]).Trim();
                                 string insertScript = GetInsertScript(row, checkColumnName, objectName, objectNumber, objectDescription, plu00RefColumn);
 
                                 // One script, and so one database call, per changed row.
-                                SqlDataService.UseTransaction = true;
-                                SqlDataService.Initialize(insertScript);
-                                SqlDataService.GetData();
+                                lock (this._sqlDataserviceLock)
+                                {
+                                    SqlDataService.UseTransaction = true;
+                                    SqlDataService.Initialize(insertScript);
+                                    SqlDataService.GetData();
+                                }
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            IDataExchangeService dataExchange = this.DataExchangeService;
+                            if (dataExchange != null)
+                            {
+                                dataExchange.DataExchangeLogger.LogException(this, e);
                             }
                         }
                     }
                 }
-            }
-            catch
-            {
             }
         }
 
