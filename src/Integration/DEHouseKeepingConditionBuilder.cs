@@ -42,8 +42,8 @@ namespace DataExchange.Integration
                     subItem = item as DEHouseKeepingBuilder;
                     if (subItem != null)
                     {
-                        // The first value for an ID is run through the string parser; a later
-                        // duplicate replaces it with the raw, unparsed value.
+                        // Each value is run through the string parser; a later duplicate of an
+                        // ID replaces the earlier value.
                         if (!_subItems.ContainsKey(subItem.ID))
                         {
                             value = subItem.Value;
@@ -52,7 +52,7 @@ namespace DataExchange.Integration
                         }
                         else
                         {
-                            _subItems[subItem.ID] = subItem.Value;
+                            _subItems[subItem.ID] = ParseString(subItem.Value);
                         }
                     }
                 }

@@ -44,10 +44,10 @@ namespace DataExchange.Tests
             Assert.Equal("Connection_HOS", sheduler.GetTableConnection("plu00"));
             Assert.Equal("Connection_COS", sheduler.GetTableConnection("dep00"));
 
-            // The first value of an ID is parsed, a repeated ID keeps its raw value.
+            // A repeated ID keeps its last value, parsed like the first.
             Hashtable values = ((HouseKeepingManager)this.host.Service.HouseKeepingManager).GetCondition("Packets");
             Assert.Equal("/srv/de/packets", values["Folder"]);
-            Assert.Equal("%DE_TEST_FOLDER%", values["Days"]);
+            Assert.Equal("/srv/de", values["Days"]);
         }
 
         [Fact]
