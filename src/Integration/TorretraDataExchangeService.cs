@@ -128,6 +128,11 @@ namespace DataExchange.Integration
             }
             catch (Exception exc)
             {
+                // The failure may come before the external service is created.
+                if (externalService == null)
+                {
+                    externalService = new ExternalService();
+                }
                 externalService.WriteToLog(ExternalLogType.ERROR, this, "Exception during initialization TorretraDataExchangeService!");
                 externalService.WriteToLog(ExternalLogType.EXCEPTION, this, exc);
             }
@@ -164,7 +169,10 @@ namespace DataExchange.Integration
                     }
                 }
             }
-            catch { }
+            catch (Exception exc)
+            {
+                externalService.WriteToLog(ExternalLogType.EXCEPTION, this, exc);
+            }
         }
 
         #endregion
