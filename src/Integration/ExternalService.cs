@@ -482,21 +482,29 @@ namespace DataExchange.Integration
                         {
                             cmd.Parameters.AddRange(commandParameters);
                         }
-                        using (SqlDataAdapter adapter = new SqlDataAdapter(cmd))
+                        try
                         {
-                            if (useTransaction)
+                            using (SqlDataAdapter adapter = new SqlDataAdapter(cmd))
                             {
-                                sqlTransaction = conn.BeginTransaction();
-                                cmd.Transaction = sqlTransaction;
-                            }
+                                if (useTransaction)
+                                {
+                                    sqlTransaction = conn.BeginTransaction();
+                                    cmd.Transaction = sqlTransaction;
+                                }
 
-                            dataSet = new DataSet();
-                            adapter.Fill(dataSet);
+                                dataSet = new DataSet();
+                                adapter.Fill(dataSet);
 
-                            if (sqlTransaction != null)
-                            {
-                                sqlTransaction.Commit();
+                                if (sqlTransaction != null)
+                                {
+                                    sqlTransaction.Commit();
+                                }
                             }
+                        }
+                        finally
+                        {
+                            // Frees the caller's parameters for its next command.
+                            cmd.Parameters.Clear();
                         }
                     }
                 }

@@ -252,10 +252,8 @@ namespace DataExchange.Data.History
                     RelationAttribute relAt = relAttributes[i];
                     if (childRow.Table.Columns.Contains(relAt.ClassAttributeName2))
                     {
-                        // The AND is keyed on the list index, not on how many conditions were
-                        // already written. If the first attribute's column is absent from the
-                        // child row, the next condition gets a leading AND.
-                        if (i>0)
+                        // The AND goes before every condition but the first one written.
+                        if (!queryCommand.EndsWith(" WHERE "))
                         {
                             queryCommand += " AND ";
                         }
