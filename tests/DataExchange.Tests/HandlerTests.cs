@@ -184,7 +184,8 @@ namespace DataExchange.Tests
             itemGroups.Rows[0]["LockForLocalItem"] = 1;
             financialGroups.Rows[0]["LockForLocalItem"] = 0;
             ConsoleLogger logger = (ConsoleLogger)CLoggerManager.GetLogger("DELogger");
-            int failures = Array.FindAll(logger.Entries, entry => entry.StartsWith("EXCEPTION [DELogger] LockedObjectsRemainder: ")).Length;
+            Predicate<string> isFailure = entry => entry.StartsWith("EXCEPTION [DELogger] LockedObjectsRemainder: ");
+            int failures = Array.FindAll(logger.Entries, isFailure).Length;
 
             Assert.Equal(TaskStatus.Finished, this.host.Run(2, packet));
 
@@ -193,7 +194,7 @@ namespace DataExchange.Tests
 
             // The row without a number is logged and the next rows go on; the deleted and the
             // added rows give no task and no failure.
-            Assert.Equal(failures + 1, Array.FindAll(logger.Entries, entry => entry.StartsWith("EXCEPTION [DELogger] LockedObjectsRemainder: ")).Length);
+            Assert.Equal(failures + 1, Array.FindAll(logger.Entries, isFailure).Length);
             Assert.Null(FindScript("Department 210"));
             Assert.Null(FindScript("Department 220"));
             string locked = FindScript("Department 212 - Dairy locked. Reassign.");
