@@ -277,9 +277,9 @@ namespace DataExchange.Data.History
             {
                 // The using block disposes the connection returned by GlobalConnection when the
                 // query finishes.
-                using (SqlConnection conection = Global.GetInstance().GlobalConnection)
+                using (SqlConnection connection = Global.GetInstance().GlobalConnection)
                 {
-                    using (SqlDataAdapter adapter = new SqlDataAdapter(selectCommand, conection))
+                    using (SqlDataAdapter adapter = new SqlDataAdapter(selectCommand, connection))
                     {
                          // Errors are swallowed and an empty DataSet is returned, which the caller
                          // treats as no parent found.
@@ -299,7 +299,7 @@ namespace DataExchange.Data.History
         /// </summary>
         private List<IClassView> GetObjectClassViews(string tableName, IDataDescription dataDescription, string[] namesForTable, DataRow row)
         {
-            List<IClassView> objects = GetObjectClassView(tableName,  dataDescription);
+            List<IClassView> objects = GetMappedClassViews(tableName,  dataDescription);
 
             List<IClassView> classViews = new List<IClassView>();
 
@@ -420,23 +420,22 @@ namespace DataExchange.Data.History
             string name;
             string parentName;
             InitObjectName(classView, row, parentClassView,parentRow, out name, out parentName);
-            string className;
             string parentClassName;
-            InitObjectClassName(classView, parentClassView, out className, out parentClassName);
+            string childClassName;
+            InitObjectClassName(classView, parentClassView, out parentClassName, out childClassName);
 
-            int childId; int parenctId;
-            // The out parameters are named the other way round from the callee's: childId receives
-            // the row's id and parenctId receives the parent's id or -1.
-            InitObjectID(classView, row, out childId, out parenctId, parentRow);
+            int parentId; int childId;
+            // Without a parent row, parentId is the row's own id and childId is -1.
+            InitObjectID(classView, row, out parentId, out childId, parentRow);
 
-            HistoryService.SaveHistory(new ChildHistoryItem(className, attributeName, childId, -1, original, current, parentClassName, parenctId, name, changeType, parentNo, parentName, childNo, string.Empty));
+            HistoryService.SaveHistory(new ChildHistoryItem(parentClassName, attributeName, parentId, -1, original, current, childClassName, childId, name, changeType, parentNo, parentName, childNo, string.Empty));
 
             
         }
 
         /// <summary>
-        /// The out names are swapped relative to their meaning: the first output is the parent or
-        /// only class, the second the child class, or empty when there is no parent.
+        /// The first output is the parent or only class, the second the child class, or empty when
+        /// there is no parent.
         /// </summary>
         private void InitObjectClassName(IClassView classView, IClassView parentClassView, out string parentClass, out string childClass)
         {
@@ -562,15 +561,14 @@ namespace DataExchange.Data.History
                                 values = new List<object>(objArray);
                             }
                             List<RelationAttribute> relations = new List<RelationAttribute>();
-                            foreach (var tmp in values)
+                            foreach (var value in values)
                             {
                                 // The cast throws if the model returns a non-RelationAttribute
                                 // item.
-                                RelationAttribute relAt = (RelationAttribute)tmp;
-                                relations.Add(relAt);
+                                relations.Add((RelationAttribute)value);
                             }
                             // Dictionary.Add throws on a second relation to the same parent table,
-                            // which ParseTable's catch turns into skipping the table.
+                            // which ParseTable's catch logs for the row.
                             parentsNames.Add(parentTableName, relations);
                         }
                     }
@@ -580,7 +578,7 @@ namespace DataExchange.Data.History
             return parentsNames;
         }
 
-        private List<IClassView> GetObjectClassView( string tableName, IDataDescription dataDescription)
+        private List<IClassView> GetMappedClassViews( string tableName, IDataDescription dataDescription)
         {
             List<IClassView> classViews = new List<IClassView>();
             if (dataDescription != null && !string.IsNullOrEmpty(tableName))
