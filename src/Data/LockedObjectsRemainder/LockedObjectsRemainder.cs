@@ -47,7 +47,7 @@ namespace DataExchange.Data.LockedObjectsRemainder
                         // One handler is attached per provider known at this point; providers
                         // added later are not watched. Calling this twice attaches the handler
                         // twice and doubles the tasks created.
-                        dataExchange.DataManager.GetDataProvider(providerName).AfterCommitData += new CommittedDataEventHandler(LockedObjectsRemainder_AfterCommitData);
+                        dataExchange.DataManager.GetDataProvider(providerName).AfterCommitData += LockedObjectsRemainder_AfterCommitData;
                     }
                 }
                 catch (Exception e)
@@ -76,8 +76,8 @@ namespace DataExchange.Data.LockedObjectsRemainder
         {
             // Processing runs on a separate thread so the commit returns without waiting for the
             // task inserts.
-            Thread t = new Thread(new ParameterizedThreadStart(ProcessLockedObjects));
-            t.Start(e.CommittedData);
+            Thread thread = new Thread(ProcessLockedObjects);
+            thread.Start(e.CommittedData);
         }
 
         private void ProcessLockedObjects(object commitedDataObject)
@@ -87,19 +87,18 @@ namespace DataExchange.Data.LockedObjectsRemainder
                 DataSet commitedData = commitedDataObject as DataSet;
                 // Arguments: table, column linking plu00 items to the object, description column,
                 // and the label used in the task title.
-                ProccessLockObject(commitedData, TableNameDep00, "pgrpno", "deptext", "Department");
-                ProccessLockObject(commitedData, TableNameGrp00, "itemgrp", "igrptext", "Item group");
-                ProccessLockObject(commitedData, TableNameEkw00, "ekwgrp", "ekwtext", "Financial group");
+                ProcessLockObject(commitedData, TableNameDep00, "pgrpno", "deptext", "Department");
+                ProcessLockObject(commitedData, TableNameGrp00, "itemgrp", "igrptext", "Item group");
+                ProcessLockObject(commitedData, TableNameEkw00, "ekwgrp", "ekwtext", "Financial group");
             }
         }
 
-        private void ProccessLockObject(DataSet commitedData, string tableName, string plu00RefColumn, string objectDescriptionColumnName, string objectName)
+        private void ProcessLockObject(DataSet commitedData, string tableName, string plu00RefColumn, string objectDescriptionColumnName, string objectName)
         {
             if (commitedData.Tables.Contains(tableName))
             {
                 DataTable table = commitedData.Tables[tableName];
-                string checkColumnName = ColumnNameLockForLocalItem;
-                if (table.Columns.Contains(checkColumnName))
+                if (table.Columns.Contains(ColumnNameLockForLocalItem))
                 {
                     foreach (DataRow row in table.Rows)
                     {
@@ -109,13 +108,13 @@ namespace DataExchange.Data.LockedObjectsRemainder
                             // current versions produce a task; added and deleted rows lack one of
                             // them. This needs the rows to still hold their original values, i.e.
                             // AcceptChanges not yet called on the committed data.
-                            if (row.RowState == DataRowState.Modified && !Object.Equals(row[checkColumnName, DataRowVersion.Original], row[checkColumnName, DataRowVersion.Current]))
+                            if (row.RowState == DataRowState.Modified && !Object.Equals(row[ColumnNameLockForLocalItem, DataRowVersion.Original], row[ColumnNameLockForLocalItem, DataRowVersion.Current]))
                             {
                                 // Numeric conversion means the reference column must hold an
                                 // integer; a failure here is logged and the next row is processed.
                                 int objectNumber = Convert.ToInt32(row[plu00RefColumn]);
                                 string objectDescription = Convert.ToString(row[objectDescriptionColumnName]).Trim();
-                                string insertScript = GetInsertScript(row, checkColumnName, objectName, objectNumber, objectDescription, plu00RefColumn);
+                                string insertScript = GetInsertScript(row, ColumnNameLockForLocalItem, objectName, objectNumber, objectDescription, plu00RefColumn);
 
                                 // One script, and so one database call, per changed row.
                                 lock (this._sqlDataserviceLock)
