@@ -49,7 +49,7 @@ namespace DataExchange.Integration
             {
                 base.InitializeService();
 
-                this.timer = new Timer(this.Init, null, this.serviceInitializationDelay, -1);
+                this.timer = new Timer(this.Init, null, this.serviceInitializationDelay, Timeout.Infinite);
             }
         }
 
@@ -83,7 +83,7 @@ namespace DataExchange.Integration
                 {
                     if (!Global.IsInitialized())
                     {
-                        timer.Change(this.serviceInitializationDelay, -1);
+                        timer.Change(this.serviceInitializationDelay, Timeout.Infinite);
 
                         return;
                     }
@@ -140,7 +140,7 @@ namespace DataExchange.Integration
 
         private void InitPacketsSheduler()
         {
-            PacketsSheduler initializer = PacketsSheduler.GetInstance();
+            PacketsSheduler packetsSheduler = PacketsSheduler.GetInstance();
             IConfigTreeNode node = Torretra.Core.Configuration.ConfigTree.GetInstance().GetTreeNode("/DE/LabeledTables");
             if (node != null)
             {
@@ -148,7 +148,7 @@ namespace DataExchange.Integration
 
                 foreach (DELabeledTableBuilder labeledTable in labeledTableList)
                 {
-                    initializer.RegisterTable(labeledTable.ID, labeledTable.Connection);
+                    packetsSheduler.RegisterTable(labeledTable.ID, labeledTable.Connection);
                 }
             }
         }
@@ -157,15 +157,15 @@ namespace DataExchange.Integration
         {
             try
             {
-                IHouseKeepingManager mng = this.HouseKeepingManager;
+                IHouseKeepingManager houseKeepingManager = this.HouseKeepingManager;
                 IConfigTreeNode node = Torretra.Core.Configuration.ConfigTree.GetInstance().GetTreeNode("/DE/HouseKeeping");
                 if (node != null)
                 {
                     ArrayList list = node.BuildChildItems(null);
 
-                    foreach (DEHouseKeepingConditionBuilder hlp in list)
+                    foreach (DEHouseKeepingConditionBuilder conditionBuilder in list)
                     {
-                        mng.RegisterCondition(hlp.ID, hlp.SubItems);
+                        houseKeepingManager.RegisterCondition(conditionBuilder.ID, conditionBuilder.SubItems);
                     }
                 }
             }
