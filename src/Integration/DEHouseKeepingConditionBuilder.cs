@@ -34,7 +34,6 @@ namespace DataExchange.Integration
             if (subItems.Count > 0)
             {
                 DEHouseKeepingBuilder subItem;
-                string value;
 
                 foreach (object item in subItems)
                 {
@@ -46,9 +45,7 @@ namespace DataExchange.Integration
                         // ID replaces the earlier value.
                         if (!_subItems.ContainsKey(subItem.ID))
                         {
-                            value = subItem.Value;
-                            value = ParseString(value);
-                            _subItems.Add(subItem.ID, value);
+                            _subItems.Add(subItem.ID, ParseString(subItem.Value));
                         }
                         else
                         {
