@@ -28,7 +28,7 @@ namespace DataExchange.Logger
         {
             if (ShouldLog(logData))
             {
-                this.CLogEvent(logData);
+                this.LogToExternalLogger(logData);
             }
         }
 
@@ -41,7 +41,7 @@ namespace DataExchange.Logger
         /// Direct handling of logging in assemblies' loggers.
         /// </summary>
         /// <param name="logData"></param>
-        private void CLogEvent(ILogData logData)
+        private void LogToExternalLogger(ILogData logData)
         {
             switch (logData.LogType)
             {

@@ -57,10 +57,10 @@ namespace DataExchange.Data.Ranges
                 if (Convert.ToInt32(taskIDString) == TASK_ID_RangesChange && SystemInfo.CurrentInfo.HosInstalled && !SystemInfo.CurrentInfo.IsConfigurationDefined("Configuration_NR") &&
                     !SystemInfo.CurrentInfo.CosInstalled)
                     {
-                        IRangeService rs = ((IRangeService)ServiceManager.Services.GetService(typeof(IRangeService)));
-                        if (rs != null)
+                        IRangeService rangeService = (IRangeService)ServiceManager.Services.GetService(typeof(IRangeService));
+                        if (rangeService != null)
                         {
-                            rs.RefreshRangesData();
+                            rangeService.RefreshRangesData();
                         }
                 }
             }
