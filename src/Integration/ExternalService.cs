@@ -39,7 +39,7 @@ namespace DataExchange.Integration
 
                 if (obj != null)
                 {
-                    hashCode = GetParameterName(obj.ToString()).GetHashCode();
+                    hashCode = GetParameterName(obj).GetHashCode();
                 }
 
                 return hashCode;
@@ -159,11 +159,9 @@ namespace DataExchange.Integration
                         , StringResourceService.GetString(m_sMethod)
                         , StringResourceService.GetString(m_sLine)
                         );
-                string to = mail.To;
-
                 if (MailService != null)
                 {
-                    MailService.SendMail(to, body, subject);
+                    MailService.SendMail(mail.To, body, subject);
                 }
             }
         }
@@ -180,12 +178,8 @@ namespace DataExchange.Integration
 
         public virtual object ExecuteSqlProcedure(string procedureName, string connectionName, bool useTransaction, params SqlParameter[] param)
         {
-            object result = null;
-            SqlParameter[] procParam = param;
-            
-            PrepareProcedureParameters(procedureName, connectionName, ref procParam);
-            result = ExecuteDataset(connectionName, CommandType.StoredProcedure, procedureName, useTransaction, procParam);
-            return result;
+            PrepareProcedureParameters(procedureName, connectionName, ref param);
+            return ExecuteDataset(connectionName, CommandType.StoredProcedure, procedureName, useTransaction, param);
         }
 
         public virtual string GetAppSetting(string name)
@@ -603,9 +597,9 @@ namespace DataExchange.Integration
 
                     if (arguments != null && arguments.Length > 0 && arguments[0] is string)
                     {
-                        string name_0 = (string)arguments[0];
+                        string settingName = (string)arguments[0];
 
-                        result = this.GetAppSetting(name_0);
+                        result = this.GetAppSetting(settingName);
                     }
 
                     break;
@@ -615,14 +609,14 @@ namespace DataExchange.Integration
 
                 case "IExternalService.GetSqlConnectionByName":
 
-                    string connectionName_0 = null;
+                    string sqlConnectionName = null;
 
                     if (arguments != null && arguments.Length > 0 && arguments[0] is string)
                     {
-                        connectionName_0 = (string)arguments[0];
+                        sqlConnectionName = (string)arguments[0];
                     }
 
-                    result = GetSqlConnectionByName(connectionName_0);
+                    result = GetSqlConnectionByName(sqlConnectionName);
 
                     break;
 
@@ -631,14 +625,14 @@ namespace DataExchange.Integration
 
                 case "IExternalService.GetSqlConnectionStringByName":
 
-                    string connectionName_5 = null;
+                    string connectionStringName = null;
 
                     if (arguments != null && arguments.Length > 0 && arguments[0] is string)
                     {
-                        connectionName_5 = (string)arguments[0];
+                        connectionStringName = (string)arguments[0];
                     }
 
-                    result = GetSqlConnectionStringByName(connectionName_5);
+                    result = GetSqlConnectionStringByName(connectionStringName);
 
                     break;
 
@@ -651,7 +645,7 @@ namespace DataExchange.Integration
                     {
                         string tableName = (string)arguments[0];
                         string sql = null;
-                        string connectionName_1 = null;
+                        string connectionName = null;
 
                         if (arguments.Length > 1 && arguments[1] is string)
                         {
@@ -660,10 +654,10 @@ namespace DataExchange.Integration
 
                         if (arguments.Length > 2 && arguments[2] is string)
                         {
-                            connectionName_1 = (string)arguments[2];
+                            connectionName = (string)arguments[2];
                         }
 
-                        result = GetSqlDataTable(tableName, sql, connectionName_1);
+                        result = GetSqlDataTable(tableName, sql, connectionName);
                     }
 
                     break;
@@ -675,15 +669,15 @@ namespace DataExchange.Integration
 
                     if (arguments != null && arguments.Length > 0 && arguments[0] is string)
                     {
-                        string sql_0 = (string)arguments[0];
-                        string connectionName_2 = null;
+                        string sql = (string)arguments[0];
+                        string connectionName = null;
 
                         if (arguments.Length > 1 && arguments[1] is string)
                         {
-                            connectionName_2 = (string)arguments[1];
+                            connectionName = (string)arguments[1];
                         }
 
-                        result = GetSqlScalarValue(sql_0, connectionName_2);
+                        result = GetSqlScalarValue(sql, connectionName);
                     }
 
                     break;
@@ -763,10 +757,10 @@ namespace DataExchange.Integration
 
                     if (arguments != null && arguments.Length > 1 && arguments[0] is string && arguments[1] is string)
                     {
-                        string name_1 = (string)arguments[0];
+                        string channelName = (string)arguments[0];
                         string protocol = (string)arguments[1];
 
-                        result = RegisterClientChannel(name_1, protocol);
+                        result = RegisterClientChannel(channelName, protocol);
                     }
 
                     break;
@@ -792,11 +786,11 @@ namespace DataExchange.Integration
 
                     if (arguments != null && arguments.Length > 2 && arguments[0] is string && arguments[1] is string && arguments[2] is int)
                     {
-                        string name_2 = (string)arguments[0];
-                        string protocol_0 = (string)arguments[1];
+                        string channelName = (string)arguments[0];
+                        string protocol = (string)arguments[1];
                         int port = (int)arguments[2];
 
-                        result = RegisterServerChannel(name_2, protocol_0, port);
+                        result = RegisterServerChannel(channelName, protocol, port);
                    
                     }
 
@@ -809,9 +803,9 @@ namespace DataExchange.Integration
 
                     if (arguments != null && arguments.Length > 0 && arguments[0] is Guid)
                     {
-                        Guid identifier_0 = (Guid)arguments[0];
+                        Guid identifier = (Guid)arguments[0];
 
-                        result = UnRegisterServerChannel(identifier_0);
+                        result = UnRegisterServerChannel(identifier);
                     }
 
                     break;
